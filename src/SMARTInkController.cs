@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using System.Threading;
-using libUsageTracking;
 using SMARTInkBase;
 using SMARTInkSBSDKConnector;
 using SMARTInkOverlayBase;
