@@ -174,7 +174,7 @@ namespace SMARTInkDefaultOverlay
         }
 
         public int TransparentModeChanges { get; private set; }
-        public bool NotesClosed { get; private set; }
+        public int NotesClosings { get; private set; }
         public OverlayMode NotesMode { get; private set; }
 
         public void SettingUpdated(string name, object value)
@@ -189,7 +189,7 @@ namespace SMARTInkDefaultOverlay
 
         public void CloseAllNotes()
         {
-            NotesClosed = true;
+            NotesClosings++;
         }
 
         public void SetOverlayModeForNotes(OverlayMode mode)
