@@ -138,8 +138,9 @@ namespace SMARTInk
             switch (fields["Msg"])
             {
                 case "RegisterAddin":
-                    _controller.RegisterAddin(int.Parse(fields["ProcessId"]), Window());
+                    int processId = int.Parse(fields["ProcessId"]);
                     client.AddinHwnd = Window();
+                    _controller.RegisterAddin(processId, client.AddinHwnd);
                     break;
                 case "UnregisterAddin":
                     _controller.UnregisterAddIn(Window());

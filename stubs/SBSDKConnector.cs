@@ -80,12 +80,7 @@ namespace SMARTInkSBSDKConnector
         /// </summary>
         public void SetSBSDKTool(InputType inputType, ToolType tool, int width, PenColor color, bool isHighlighter)
         {
-            List<int> boards;
-            lock (BoardInfo.GetInstance().attachedBoards)
-            {
-                boards = BoardInfo.GetInstance().attachedBoards.DefaultIfEmpty(0).ToList();
-            }
-            foreach (int boardId in boards)
+            foreach (int boardId in AttachedBoards().DefaultIfEmpty(0))
             {
                 SetSBSDKToolEx(boardId, inputType, tool, -1, width, color, isHighlighter);
             }
@@ -93,26 +88,17 @@ namespace SMARTInkSBSDKConnector
 
         public InkTool GetToolForPointerId(int pointerId)
         {
-            lock (_lock)
-            {
-                return _pointers.ContainsKey(pointerId) ? _pointers[pointerId].Item3 : null;
-            }
+            return Pointer(pointerId)?.Item3;
         }
 
         public InputType GetInputTypeForPointerId(int pointerId)
         {
-            lock (_lock)
-            {
-                return _pointers.ContainsKey(pointerId) ? _pointers[pointerId].Item2 : InputType.PenOrFinger;
-            }
+            return Pointer(pointerId)?.Item2 ?? InputType.PenOrFinger;
         }
 
         public int GetBoardIdFromPointerId(int pointerId)
         {
-            lock (_lock)
-            {
-                return _pointers.ContainsKey(pointerId) ? _pointers[pointerId].Item1 : -1;
-            }
+            return Pointer(pointerId)?.Item1 ?? -1;
         }
 
         public InkTool GetToolForBoardId(int boardId, InputType type)
@@ -228,9 +214,26 @@ namespace SMARTInkSBSDKConnector
 
         private bool IsAttached(int boardId)
         {
+            return AttachedBoards().Contains(boardId);
+        }
+
+        private static List<int> AttachedBoards()
+        {
             lock (BoardInfo.GetInstance().attachedBoards)
             {
-                return BoardInfo.GetInstance().attachedBoards.Contains(boardId);
+                return BoardInfo.GetInstance().attachedBoards.ToList();
+            }
+        }
+
+        /// <summary>
+        /// The board, input type and tool stored for a pointer id, null when unknown.
+        /// </summary>
+        private Tuple<int, InputType, InkTool> Pointer(int pointerId)
+        {
+            lock (_lock)
+            {
+                Tuple<int, InputType, InkTool> pointer;
+                return _pointers.TryGetValue(pointerId, out pointer) ? pointer : null;
             }
         }
 
