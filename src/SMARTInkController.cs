@@ -278,6 +278,7 @@ namespace SMARTInk
 
             RegistryKey k = Registry.LocalMachine.OpenSubKey(@"Software\SMART Technologies\SMART Ink");
             Object oIgnoreNoBoards = (k == null ? null : k.GetValue("IgnoreNoBoards"));
+            if (k != null) k.Close();
             if ((oIgnoreNoBoards != null) && (((int)oIgnoreNoBoards) == 1))
             {
                 bIgnoreNoBoards = true;
@@ -678,7 +679,11 @@ namespace SMARTInk
 
             // get a list of handles.
             List<IntPtr> hWndsToRemove = new List<IntPtr>();
-            foreach (KeyValuePair<IntPtr, IOverlay> keyvalue in m_overlays)
+            // The UI thread adds overlays while this pass runs, so the pass walks a copy taken
+            // under the lock and removes under it.
+            KeyValuePair<IntPtr, IOverlay>[] overlays;
+            lock (m_overlays) overlays = m_overlays.ToArray();
+            foreach (KeyValuePair<IntPtr, IOverlay> keyvalue in overlays)
             {
                 IntPtr hWndOverlay = keyvalue.Key;
 
@@ -692,9 +697,12 @@ namespace SMARTInk
                     (!bIsMinimized) && m_disabledWindowList.Count(s => s.hWnd == hWndOverlay) == 0)
                 {
                     //Windows that are still protected from deletion keep their overlay until their protection time has expired.
-                    if (m_safeFromDeletionWindowList.Count(s => s.hWnd == hWndOverlay) == 0)
+                    lock (m_safeFromDeletionWindowList)
                     {
-                        hWndsToRemove.Add(hWndOverlay);
+                        if (m_safeFromDeletionWindowList.Count(s => s.hWnd == hWndOverlay) == 0)
+                        {
+                            hWndsToRemove.Add(hWndOverlay);
+                        }
                     }
                 }
                 if (m_disabledWindowList.Count(s => s.hWnd == hWndOverlay) > 0)
@@ -709,12 +717,15 @@ namespace SMARTInk
             }
 
             // remove overlays for old windows (close and schedule delete of overlay window)
-            foreach (IntPtr hWnd in hWndsToRemove)
+            lock (m_overlays)
             {
-                int key = hWnd.ToInt32();
-                IOverlay overlay = m_overlays[hWnd];
-                MainThreadInvoker.BeginInvoke(new CloseOverlayDelegate(this.CloseOverlay), overlay);
-                m_overlays.Remove(hWnd);
+                foreach (IntPtr hWnd in hWndsToRemove)
+                {
+                    int key = hWnd.ToInt32();
+                    IOverlay overlay = m_overlays[hWnd];
+                    MainThreadInvoker.BeginInvoke(new CloseOverlayDelegate(this.CloseOverlay), overlay);
+                    m_overlays.Remove(hWnd);
+                }
             }
         }
 
@@ -750,12 +761,15 @@ namespace SMARTInk
             {
                 IntPtr hWnd = enumState.hWnd;
                 // make sure that we aren't already creating or acknowledging this window.
-                if (!m_overlays.ContainsKey(hWnd) && !addingWindows.Contains(hWnd))
+                lock (m_overlays)
                 {
-                    addingWindows.Add(hWnd);
+                    if (!m_overlays.ContainsKey(hWnd) && !addingWindows.Contains(hWnd))
+                    {
+                        addingWindows.Add(hWnd);
 
-                    int key = hWnd.ToInt32();
-                    MainThreadInvoker.BeginInvoke(new CreateOverlayDelegate(CreateOverlayForWindow), hWnd, false);
+                        int key = hWnd.ToInt32();
+                        MainThreadInvoker.BeginInvoke(new CreateOverlayDelegate(CreateOverlayForWindow), hWnd, false);
+                    }
                 }
 
                 //Show the overlay related to the window if it was disabled in the previous iteration.
@@ -795,7 +809,7 @@ namespace SMARTInk
                 // Without forcing, a window that already holds a NullOverlay is left as is.
                 if (excludeNullOverlay && m_overlays.ContainsKey(hWnd) && m_overlays[hWnd] is NullOverlay)
                 {  // We had a NullOverlay we were trying to replace
-                    m_overlays.Remove(hWnd);
+                    lock (m_overlays) m_overlays.Remove(hWnd);
                 }
                 if (!m_overlays.ContainsKey(hWnd))
                 {   // Still need to create a new overlay, or a new one of a more useful type.
@@ -845,7 +859,7 @@ namespace SMARTInk
                             _connectorInstance.Pen2UpStateChange += new Pen2UpStateChangedForBoard((overlay as SMARTInkDefaultOverlay.SMARTDefaultOverlay).Pen2UpStateChange);
                             (overlay as SMARTInkDefaultOverlay.SMARTDefaultOverlay).ExitAppAsked += new AskExitAppHandler(SMARTInkController_ExitAppAsked);
                         }
-                        m_overlays[hWnd] = overlay;
+                        lock (m_overlays) m_overlays[hWnd] = overlay;
 
                         if (_showChangingLink)
                         {
@@ -861,15 +875,19 @@ namespace SMARTInk
                                 CheckBubbleLoadedQueue();
                         }
                     }
-                    // The handle is released even when the controller returns null, so a later
-                    // pass may try again.
-                    addingWindows.Remove(hWnd);
                 }
             }
             catch (Exception e)
             {
                 logger.LogException("SMARTInkController:CreateOverlayForWindow", e);
                 throw;
+            }
+            finally
+            {
+                // The handle is released whatever happened here, also when the controller returns
+                // null, creation throws or another request created the overlay first, so a later
+                // pass may try again.
+                lock (m_overlays) addingWindows.Remove(hWnd);
             }
         }
 
@@ -987,7 +1005,8 @@ namespace SMARTInk
                 {
                     m_fOnEnumerationStateChanged(false);
                 }
-                this.DesktopOverlay.CloseAllNotes();
+                if (this.DesktopOverlay != null)
+                    this.DesktopOverlay.CloseAllNotes();
             }
             else
             {
