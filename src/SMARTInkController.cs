@@ -383,7 +383,7 @@ namespace SMARTInk
             // request close for all overlays
             foreach (KeyValuePair<IntPtr, IOverlay> keyValue in m_overlays)
             {
-                IOverlay overlay = (IOverlay)keyValue.Value;
+                IOverlay overlay = keyValue.Value;
                 CloseOverlay(overlay);
             }
 
@@ -721,7 +721,6 @@ namespace SMARTInk
             {
                 foreach (IntPtr hWnd in hWndsToRemove)
                 {
-                    int key = hWnd.ToInt32();
                     IOverlay overlay = m_overlays[hWnd];
                     MainThreadInvoker.BeginInvoke(new CloseOverlayDelegate(this.CloseOverlay), overlay);
                     m_overlays.Remove(hWnd);
@@ -766,8 +765,6 @@ namespace SMARTInk
                     if (!m_overlays.ContainsKey(hWnd) && !addingWindows.Contains(hWnd))
                     {
                         addingWindows.Add(hWnd);
-
-                        int key = hWnd.ToInt32();
                         MainThreadInvoker.BeginInvoke(new CreateOverlayDelegate(CreateOverlayForWindow), hWnd, false);
                     }
                 }
@@ -804,7 +801,6 @@ namespace SMARTInk
         {
             try
             {
-                hWnd.ToInt32();
                 // A forced request may replace a NullOverlay placeholder with a real overlay.
                 // Without forcing, a window that already holds a NullOverlay is left as is.
                 if (excludeNullOverlay && m_overlays.ContainsKey(hWnd) && m_overlays[hWnd] is NullOverlay)
@@ -993,11 +989,10 @@ namespace SMARTInk
 
         public void SetAllOverlayModes(OverlayMode mode)
         {
-            OverlayMode overlayMode = mode;
             // The mode is stored so that overlays created later start in it too.
             this.m_overlayStartMode = mode; // we need to remember post-window-restart setting at launch
 
-            if (overlayMode == OverlayMode.OverlayModeExitApp)
+            if (mode == OverlayMode.OverlayModeExitApp)
             {
                 Close();
                 bEnumeratorNeedsInitialization = true;
@@ -1012,7 +1007,7 @@ namespace SMARTInk
             {
                 foreach (IOverlay overlay in m_overlays.Values)
                 {
-                    overlay.SetOverlayMode(overlayMode);
+                    overlay.SetOverlayMode(mode);
                 }
                 if (this.DesktopOverlay != null)
                     this.DesktopOverlay.SetOverlayModeForNotes(mode);
@@ -1228,8 +1223,6 @@ namespace SMARTInk
 
                 // Client has been responsible in validating sub windows to send us
                 m_enumerator.acceptWindow(hWnd); //  windows not yet in the enumerator list will be able to create an overlay
-
-                int key = hWnd.ToInt32();
 
                 // This uses Invoke rather than BeginInvoke, so the overlay exists, or creation has
                 // failed, before the dictionary is checked below.
