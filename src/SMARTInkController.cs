@@ -12,7 +12,6 @@ using SMARTInkOfficeOverlay;
 using SMARTInkWindowTracker;
 using SMARTInkDefaultOverlay;
 using SMARTInkBase.SBSDK;
-using logger = SMARTInkBase.Logger;
 
 namespace SMARTInk
 {
@@ -792,7 +791,7 @@ namespace SMARTInk
             }
             catch (Exception e)
             {
-                logger.LogException("SMARTInkController:ShowOverlay", e);
+                Logger.LogException("SMARTInkController:ShowOverlay", e);
                 throw;
             }
         }
@@ -875,7 +874,7 @@ namespace SMARTInk
             }
             catch (Exception e)
             {
-                logger.LogException("SMARTInkController:CreateOverlayForWindow", e);
+                Logger.LogException("SMARTInkController:CreateOverlayForWindow", e);
                 throw;
             }
             finally
@@ -948,7 +947,7 @@ namespace SMARTInk
             }
             catch (Exception e)
             {
-                logger.LogException("SMARTInkController:CloseOverlay", e);
+                Logger.LogException("SMARTInkController:CloseOverlay", e);
                 throw;
             }
         }
@@ -971,7 +970,7 @@ namespace SMARTInk
             }
             catch (Exception ex)
             {
-                logger.LogException("SMARTInkController:SystemEvents_SessionEnding", ex);
+                Logger.LogException("SMARTInkController:SystemEvents_SessionEnding", ex);
             }
         }
 
@@ -1106,7 +1105,7 @@ namespace SMARTInk
             }
             catch (Exception e)
             {
-                logger.LogException("SMARTInkController:HandleBoardNumberChange", e);
+                Logger.LogException("SMARTInkController:HandleBoardNumberChange", e);
                 throw;
             }
 
@@ -1125,7 +1124,7 @@ namespace SMARTInk
             }
             catch (Exception e)
             {
-                logger.LogException("SMARTInkController:HandleCalligraphicInkChange", e);
+                Logger.LogException("SMARTInkController:HandleCalligraphicInkChange", e);
                 throw;
             }
         }
@@ -1337,7 +1336,7 @@ namespace SMARTInk
             }
             catch (Exception e)
             {
-                logger.LogException("SMARTInkController:DoRegisterAddin", e);
+                Logger.LogException("SMARTInkController:DoRegisterAddin", e);
                 throw;
             }
         }
@@ -1379,7 +1378,7 @@ namespace SMARTInk
             }
             catch (Exception e)
             {
-                logger.LogException("SMARTInkController:ProcessOverlayMessage", e);
+                Logger.LogException("SMARTInkController:ProcessOverlayMessage", e);
                 throw;
             }
         }
@@ -1460,7 +1459,7 @@ namespace SMARTInk
             }
             catch (Exception e)
             {
-                logger.LogException("SMARTInkController:DoUnregisterAddIn", e);
+                Logger.LogException("SMARTInkController:DoUnregisterAddIn", e);
                 throw;
             }
         }
@@ -1511,7 +1510,7 @@ namespace SMARTInk
             }
             catch (Exception e)
             {
-                logger.LogException("SMARTInkController:UpdateSetting", e);
+                Logger.LogException("SMARTInkController:UpdateSetting", e);
                 throw;
             }
         }
