@@ -60,7 +60,7 @@ namespace SMARTInk
         private DispatcherTimer _dispatcherTimer = null;
         
         private bool _showChangingLink = false;
-        private bool _waittingForLoadedEvent;
+        private bool _waitingForLoadedEvent;
         private bool _shouldShowBubble;
         #endregion
 
@@ -148,7 +148,7 @@ namespace SMARTInk
         /// </summary>
         private delegate void CreateOverlayDelegate(IntPtr hWnd, bool ignoreNullOverlay);
         private delegate void CloseOverlayDelegate(IOverlay overlay);
-        private delegate void CheckForegroudDelegate(IntPtr hWnd);
+        private delegate void CheckForegroundDelegate(IntPtr hWnd);
         #endregion
         #region Constructors
 
@@ -570,7 +570,7 @@ namespace SMARTInk
         private void enumerator_CheckNotebookTransparentMode()
         {
             // Check whether the current TransparentNBMonitors list  has changes
-            bool bNotityOverlays = false;
+            bool bNotifyOverlays = false;
 
             // Check if current transparentNB don't exist in previous transparentNB
             foreach (KeyValuePair<IntPtr, List<IntPtr>> curHwndTransparentNBPair in m_currentTransparentNB)
@@ -599,7 +599,7 @@ namespace SMARTInk
                     }
 
                     TransparentNBMonitorInfo.GetInstance().AddNBTransparentMonitor(curHwndTransparentNBPair.Key);
-                    bNotityOverlays = true;
+                    bNotifyOverlays = true;
                 }
             }
 
@@ -612,11 +612,11 @@ namespace SMARTInk
                 if (!m_currentTransparentNB.ContainsKey(prevHwndTransparentNBPair.Key))
                 {
                     TransparentNBMonitorInfo.GetInstance().RemoveNBTransparentMonitor(prevHwndTransparentNBPair.Key);
-                    bNotityOverlays = true;
+                    bNotifyOverlays = true;
                 }
             }
 
-            if (bNotityOverlays)
+            if (bNotifyOverlays)
             {
                 // Notify Overlays
                 NotifyOverlays();
@@ -866,7 +866,7 @@ namespace SMARTInk
                         if (_shouldShowBubble && !_hasShownSMARTInkIsChangingBubble)
                         {
                             _bubbleOverlayQueue.Enqueue(overlay);
-                            if (!_waittingForLoadedEvent)
+                            if (!_waitingForLoadedEvent)
                                 CheckBubbleLoadedQueue();
                         }
                     }
@@ -902,12 +902,12 @@ namespace SMARTInk
                 overlay = _bubbleOverlayQueue.Dequeue();
             if (overlay != null)
             {
-                _waittingForLoadedEvent = true;
+                _waitingForLoadedEvent = true;
                 overlay.ShowSMARTInkIsChangingBubble(CheckBubbleLoadedQueue);
             }
             else
             {
-                _waittingForLoadedEvent = false;
+                _waitingForLoadedEvent = false;
             }
         }
         #region   sb sdk Event handler      
@@ -1158,9 +1158,9 @@ namespace SMARTInk
         /// <summary>
         /// Logs a request to clear the ink related to app in the given process
         /// </summary>
-        internal void ClearInkOnProcess(int p)
+        internal void ClearInkOnProcess(int processId)
         {
-            Logger.Log(LogLevel.INFO, "SMARTInkController:ClearInkOnProcess", "Processs given is {0}", p);
+            Logger.Log(LogLevel.INFO, "SMARTInkController:ClearInkOnProcess", "Processs given is {0}", processId);
         }
         /// <summary>
         /// Indicates whether the window in a given Hwnd has visible or only cleared ink on it
